@@ -340,7 +340,6 @@ namespace UnityEngine.SceneManagement
 {
     public struct Scene
     {
-        public string name;
     }
 
     public enum LoadSceneMode
@@ -354,7 +353,7 @@ namespace UnityEngine.SceneManagement
 
         public static void LoadScene(string sceneName)
         {
-            sceneLoaded?.Invoke(new Scene { name = sceneName }, LoadSceneMode.Single);
+            sceneLoaded?.Invoke(new Scene(), LoadSceneMode.Single);
         }
     }
 }

@@ -53,7 +53,6 @@ namespace UnityEngine.Networking
     {
         public enum Result
         {
-            InProgress,
             Success,
             DataProcessingError
         }
