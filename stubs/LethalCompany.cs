@@ -1,6 +1,6 @@
 // Stand-in for Lethal Company's own code (Assembly-CSharp): only the members that the mod and its host
-// call. There is no network, so an RPC acts on this machine alone, and no navmesh, so a position on it
-// is the position asked for.
+// call. There is no network, so an RPC acts on this machine alone, which owns every enemy unless it is
+// told otherwise, and no navmesh, so a position on it is the position asked for.
 using System.Collections.Generic;
 using System.Linq;
 using GameNetcodeStuff;
@@ -124,6 +124,7 @@ public abstract class EnemyAI : MonoBehaviour
     public PlayerControllerB targetPlayer;
     public bool moveTowardsDestination = true;
     public bool isEnemyDead;
+    public bool IsOwner = true;
     public int currentBehaviourStateIndex;
     public AISearchRoutine currentSearch;
 
@@ -135,6 +136,10 @@ public abstract class EnemyAI : MonoBehaviour
 
     public virtual void Update()
     {
+        if (!IsOwner)
+        {
+            return;
+        }
         agent.Advance();
         updateDestinationInterval -= Time.deltaTime;
         if (updateDestinationInterval <= 0f)

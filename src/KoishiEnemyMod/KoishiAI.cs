@@ -74,6 +74,10 @@ namespace KoishiEnemy
             koishiRandom = new System.Random(StartOfRound.Instance.randomMapSeed + 314);
             lastPosition = transform.position;
             stuckTimer = 0f;
+            if (!IsOwner)
+            {
+                return;
+            }
             ChoosePlayerToHaunt();
             SwitchToState(State.Haunting);
         }
@@ -102,7 +106,7 @@ namespace KoishiEnemy
         public override void Update()
         {
             base.Update();
-            if (isEnemyDead || StartOfRound.Instance.allPlayersDead)
+            if (isEnemyDead || StartOfRound.Instance.allPlayersDead || !IsOwner)
             {
                 return;
             }

@@ -79,7 +79,7 @@ namespace KoishiEnemyMod.Tests
         }
 
         [Fact]
-        public void RealAlertCallsTheLocalTargetThenWarpsIntoHerSightAndChases()
+        public void RealAlertCallsTheLocalTargetThenWarpsIntoHerSightAndChasesWhereSheIsOwned()
         {
             using (Round round = new Round(4))
             {
@@ -94,6 +94,13 @@ namespace KoishiEnemyMod.Tests
                 Assert.Equal(new Vector3(0f, 0f, 30f), koishi.transform.position);
                 Assert.Equal(20f, koishi.agent.speed);
                 Assert.Contains("HUD plays KoishiAlert\nHUD plays KoishiChaseVoice\nKoishi(Clone) plays KoishiCharge\n", round.Log);
+
+                KoishiAI remote = round.Spawn(new Vector3(0f, 0f, 5f), false);
+                Assert.Null(remote.targetPlayer);
+                remote.SwitchToBehaviourClientRpc(Round.ALERT);
+                int logLength = round.Log.Length;
+                Assert.False(round.RunUntil(() => remote.currentBehaviourStateIndex != Round.ALERT, 30f));
+                Assert.Equal(logLength, round.Log.Length);
             }
         }
 

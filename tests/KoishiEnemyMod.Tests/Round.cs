@@ -79,7 +79,7 @@ namespace KoishiEnemyMod.Tests
             Make("Wall", center).AddComponent<BoxCollider>().size = size;
         }
 
-        internal KoishiAI Spawn(Vector3 position)
+        internal KoishiAI Spawn(Vector3 position, bool owner = true)
         {
             start.allPlayerScripts = players.ToArray();
             start.gameStats.allPlayerStats = stats.ToArray();
@@ -89,6 +89,7 @@ namespace KoishiEnemyMod.Tests
             GameObject body = UnityEngine.Object.Instantiate(enemyType.enemyPrefab, position, Quaternion.identity);
             made.Add(body);
             koishi = body.GetComponent<KoishiAI>();
+            koishi.IsOwner = owner;
             koishi.Start();
             return koishi;
         }
