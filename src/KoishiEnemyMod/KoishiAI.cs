@@ -502,18 +502,18 @@ namespace KoishiEnemy
 
         private Vector3 FindWarpPositionWithLOS(PlayerControllerB player)
         {
-            GameObject[] outsideNodes = allAINodes;
-            GameObject[] insideNodes = GameObject.FindGameObjectsWithTag("OutsideAINode");
-            int outsideCount = outsideNodes != null ? outsideNodes.Length : 0;
+            GameObject[] insideNodes = allAINodes;
+            GameObject[] outsideNodes = GameObject.FindGameObjectsWithTag("OutsideAINode");
             int insideCount = insideNodes != null ? insideNodes.Length : 0;
-            int totalCount = outsideCount + insideCount;
+            int outsideCount = outsideNodes != null ? outsideNodes.Length : 0;
+            int totalCount = insideCount + outsideCount;
             if (totalCount == 0) return Vector3.zero;
 
             GameObject[] nodes = new GameObject[totalCount];
-            if (outsideCount > 0)
-                Array.Copy(outsideNodes, 0, nodes, 0, outsideCount);
             if (insideCount > 0)
-                Array.Copy(insideNodes, 0, nodes, outsideCount, insideCount);
+                Array.Copy(insideNodes, 0, nodes, 0, insideCount);
+            if (outsideCount > 0)
+                Array.Copy(outsideNodes, 0, nodes, insideCount, outsideCount);
 
             int[] indices = new int[totalCount];
             for (int i = 0; i < indices.Length; i++) indices[i] = i;
