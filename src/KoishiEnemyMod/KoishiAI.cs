@@ -363,7 +363,7 @@ namespace KoishiEnemy
             SetInvisible();
             SetColliderEnabled(false);
             agent.isStopped = false;
-            agent.speed = CHASE_TIMEOUT;
+            agent.speed = 20f;
             if (chargeFootsteps != null && creatureSFX != null)
             {
                 creatureSFX.clip = chargeFootsteps;
@@ -523,7 +523,7 @@ namespace KoishiEnemy
                 int tmp = indices[i]; indices[i] = indices[j]; indices[j] = tmp;
             }
 
-            float minWarpDist = CHASE_TIMEOUT;
+            float minWarpDist = 20f;
             float maxWarpDist = 50f;
             foreach (int idx in indices)
             {
@@ -536,7 +536,7 @@ namespace KoishiEnemy
                 return RoundManager.Instance.GetNavMeshPosition(nodePos);
             }
 
-            float relaxedMin = Mathf.Max(minWarpDist, CHASE_TIMEOUT);
+            float relaxedMin = Mathf.Max(minWarpDist, 20f);
             float relaxedMax = maxWarpDist * 2f;
             foreach (int idx in indices)
             {
