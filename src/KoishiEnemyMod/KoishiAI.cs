@@ -162,7 +162,7 @@ namespace KoishiEnemy
             }
             if (playerIndex >= 0 && maxTurns > 0)
             {
-                float ratio = (float)StartOfRound.Instance.gameStats.allPlayerStats[playerIndex].turnAmount / (float)maxTurns;
+                float ratio = (float)StartOfRound.Instance.gameStats.allPlayerStats[playerIndex].turnAmount / maxTurns;
                 fear += Mathf.RoundToInt(ratio * 30f);
             }
             if (player.hasBeenCriticallyInjured)
@@ -622,8 +622,7 @@ namespace KoishiEnemy
             }
             if (bestNode != Vector3.zero)
             {
-                Vector3 warpPos = RoundManager.Instance.GetNavMeshPosition(bestNode);
-                agent.Warp(warpPos);
+                agent.Warp(RoundManager.Instance.GetNavMeshPosition(bestNode));
                 Plugin.Log.LogInfo($"Koishi: warped past obstacle, new dist to player={bestDist:F0}m");
             }
         }
